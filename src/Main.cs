@@ -63,8 +63,8 @@ namespace Case2927_action
                     String[] retStrs = ((String[])o);
                     foreach (String str in retStrs)
                     {
-                        // Entries are joined last-first with no separator between them.
-                        retVal = str + retVal;
+                        // Entries are joined in their order, each followed by ";".
+                        retVal += str + ";";
                     }
                     return retVal;
                 }

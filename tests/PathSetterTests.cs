@@ -66,6 +66,16 @@ namespace Case2927_action.Tests
         }
 
         [Fact]
+        public void InstallReadsMultiStringPathInOrderWithSeparators()
+        {
+            SetValue("Environment", "PATH", new[] { "C:\\a", "C:\\b" });
+
+            Run("App \"C:\\New\"");
+
+            Assert.Equal("C:\\New;C:\\a;C:\\b;", UserPath());
+        }
+
+        [Fact]
         public void UninstallDropsEveryCasingOfFolderAndEmptyEntries()
         {
             SetValue("Environment", "PATH", "C:\\Win;c:\\app;;C:\\APP;C:\\Tools");
