@@ -91,7 +91,9 @@ namespace Case2927_action
                     return;
                 }
                 n4PathRoot.SetValue("Path", a_newPathEnv);
-                Environment.SetEnvironmentVariable("SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Environment\\Path", a_newPathEnv);
+                // Writes PATH through the framework too, which on Windows broadcasts WM_SETTINGCHANGE so
+                // running programs see the new PATH.
+                Environment.SetEnvironmentVariable("Path", a_newPathEnv, EnvironmentVariableTarget.Machine);
             }
             else //write in user registry
             {
@@ -101,7 +103,9 @@ namespace Case2927_action
                 }
 
                 n4PathRoot.SetValue("PATH", a_newPathEnv);
-                Environment.SetEnvironmentVariable("HKEY_CURRENT_USER\\Environment\\PATH", a_newPathEnv);
+                // Writes PATH through the framework too, which on Windows broadcasts WM_SETTINGCHANGE so
+                // running programs see the new PATH.
+                Environment.SetEnvironmentVariable("PATH", a_newPathEnv, EnvironmentVariableTarget.User);
             }
         }
 
