@@ -15,15 +15,15 @@ namespace Case2927_action
 
         private static string GetNotowania3TargetDir(string a_n3Type)
         {
-            RegistryKey n3ClassesRoot = Registry.CurrentUser.OpenSubKey("Software\\Tornera\\" + a_n3Type);
-            if (n3ClassesRoot == null)
+            RegistryKey n3InstallKey = Registry.CurrentUser.OpenSubKey("Software\\Tornera\\" + a_n3Type);
+            if (n3InstallKey == null)
             {
                 // With no key the directory is empty. That only matches tokens already empty,
                 // which the rebuild loop drops anyway.
                 return "";
             }
 
-            Object o = n3ClassesRoot.GetValue("InstallPath");
+            Object o = n3InstallKey.GetValue("InstallPath");
 
             if (o == null)
             {
