@@ -274,8 +274,7 @@ namespace Case2927_action
 
                 // This constructor overwrites an existing file, so each Log call replaces the
                 // previous entry. It throws if the Tornera folder does not exist.
-                StreamWriter sw = new StreamWriter(pathToFile);
-                return sw;
+                return new StreamWriter(pathToFile);
             }
         }
 
